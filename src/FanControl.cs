@@ -97,7 +97,7 @@ namespace VelteVan
         /// <summary>
         /// OnGUI overwrites the height every frame, setting it to 350 or 185.
         /// </summary>
-        private Rect window = new Rect(32f, 84f, 416f, 350f);
+        private Rect window = new Rect(32f, 84f, PanelWidth, 350f);
         private GUIStyle titleStyle;
         private GUIStyle labelStyle;
         private GUIStyle secondaryStyle;
@@ -378,7 +378,7 @@ namespace VelteVan
             // Under Super, the sliders are greyed out as well as showing the preset values.
             GUI.enabled = GUI.enabled && !superFan.Value;
             float visibleSpeed = DrawSlider(168f, "Blade speed", EffectiveBladeSpeed, MinBladeSpeed);
-            float visiblePush = DrawSlider(222f, "Push power", EffectivePushPower, 0f);
+            float visiblePush = DrawSlider(222f, "Push power", EffectivePushPower, MinPushPower);
             // Values are written back only when the sliders can be used. Otherwise Super's
             // displayed 8 and 100 would overwrite the saved values.
             if (GUI.enabled)
@@ -508,8 +508,8 @@ namespace VelteVan
                 if (isTumbling.Invoke(tumble))
                 {
                     // Hold the tumble for three seconds and arm impact damage.
-                    holdTumble.Invoke(tumble, 3f);
-                    armImpactDamage.Invoke(tumble, 3f, ContactImpactDamage);
+                    holdTumble.Invoke(tumble, ContactTumbleSeconds);
+                    armImpactDamage.Invoke(tumble, ContactTumbleSeconds, ContactImpactDamage);
                     // The force goes in only after the tumble is held and impact damage is armed,
                     // so the launch happens inside the held tumble.
                     applyTumbleForce.Invoke(tumble, force);
@@ -601,7 +601,7 @@ namespace VelteVan
             {
                 __state = null;
                 // Skipping at exactly 1 leaves __state null, so the finalizer writes nothing.
-                if (!ControlsActive || plugin.EffectiveBladeSpeed == 1f) return;
+                if (!ControlsActive || plugin.EffectiveBladeSpeed == DefaultMultiplier) return;
                 __state = ___fanBladeMaxSpeed;
                 ___fanBladeMaxSpeed *= plugin.EffectiveBladeSpeed;
             }
@@ -633,7 +633,7 @@ namespace VelteVan
                 float multiplier = plugin.EffectivePushPower;
                 if (!plugin.pushPlayers.Value || multiplier == 0f) return false;
                 // At a multiplier of 1 the original runs unchanged, and __state stays null.
-                if (multiplier == 1f) return true;
+                if (multiplier == DefaultMultiplier) return true;
                 __state = (___playerHitForce, ___playerTumbleForce);
                 ___playerHitForce *= multiplier;
                 ___playerTumbleForce *= multiplier;
