@@ -587,7 +587,7 @@ namespace VelteVan
             /// <summary>
             /// The same prefix and finalizer wrap both the fan's Update and its FixedUpdate.
             /// </summary>
-            private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+            private static IEnumerable<MethodBase> TargetMethods()
             {
                 yield return AccessTools.DeclaredMethod(typeof(FanTrap), "Update");
                 yield return AccessTools.DeclaredMethod(typeof(FanTrap), "FixedUpdate");
