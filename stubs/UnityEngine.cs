@@ -169,7 +169,7 @@ namespace UnityEngine
 
     public enum CursorLockMode
     {
-        None, Locked, Confined
+        None, Locked
     }
 
     public static class Cursor
@@ -404,11 +404,6 @@ namespace UnityEngine
                 value = Mathf.Clamp(leftValue + (mouseX - onScreen.x) / onScreen.width * (rightValue - leftValue), leftValue, rightValue);
             Record("Slider", null, value.ToString("0.##", CultureInfo.InvariantCulture), position);
             return value;
-        }
-
-        public static void Label(Rect position, string text)
-        {
-            Record("Label", text, null, position);
         }
 
         public static void Label(Rect position, string text, GUIStyle style)
